@@ -1,0 +1,27 @@
+using System.Collections.Generic;
+using System.IO;
+using UnityEditor;
+using UnityEngine;
+
+
+namespace WelteVia
+{
+    // File info data structure
+    internal class FileInfoData
+    {
+        public string path;
+        public string name;
+        public string content;
+        public long size;
+        
+        // For directories processed via --directory flag (folder-as-file)
+        public bool IsDirectory;
+        public int FileCount;
+        public List<(string relativePath, long size)> ConstituentFiles;
+    }
+
+ 
+
+ 
+
+}
