@@ -424,6 +424,17 @@ namespace WelteVia
             EditorGUI.ProgressBar(ftRect, isBuildingFineTune ? fineTuneProgress : 1f, isBuildingFineTune ? "Preparing…" : "");
             EditorGUILayout.EndHorizontal();
 
+            // --- Embeddings ---
+            EditorGUILayout.BeginHorizontal();
+            GUI.enabled = !isEmbedding && !isIndexing && !isBuildingFineTune && fileIndex.Files.Count > 0;
+            if (GUILayout.Button("Build Embeddings", GUILayout.Width(160)))
+                StartEmbedding();
+            GUI.enabled = true;
+            GUILayout.Label(embeddingStats, GUILayout.Width(100));
+            Rect embRect = GUILayoutUtility.GetRect(100, 16, GUILayout.ExpandWidth(true));
+            EditorGUI.ProgressBar(embRect, isEmbedding ? embeddingProgress : 1f, isEmbedding ? "Embedding..." : "");
+            EditorGUILayout.EndHorizontal();
+
             // Ollama URL and CHANGE button (grayed if not available)
             EditorGUILayout.BeginHorizontal();
             Color originalColor = GUI.color;
@@ -791,6 +802,7 @@ namespace WelteVia
                     embedding.Embedding = vec;
                     UpsertEmbedding(embedding);
                     UpdateEmbeddingStats();
+                    if (!isEmbedding) SaveEmbeddings(); // Answered after FinishEmbedding saved
                 }
                 else
                 {

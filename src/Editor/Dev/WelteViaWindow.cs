@@ -136,6 +136,7 @@ namespace WelteVia
 
         void OnEnable()
         {
+            AssemblyReloadEvents.beforeAssemblyReload += OnBeforeDomainReload;
             RefreshModels();
             _includeHistory = EditorPrefs.GetBool("WelteVia_IncludeHistory", true);
             _includeSceneInfo = EditorPrefs.GetBool("WelteVia_IncludeSceneInfo", false); // Load its state
@@ -267,6 +268,7 @@ namespace WelteVia
 
         void OnDisable()
         {
+            AssemblyReloadEvents.beforeAssemblyReload -= OnBeforeDomainReload;
             // Save settings that should persist when the window is closed
             EditorPrefs.SetInt(ChatFontSizePrefKey, _chatFontSize);
             // Don't save _includeHistory and _includeSceneInfo here as they're already saved when changed
@@ -697,6 +699,14 @@ namespace WelteVia
             {
                 _includeHistory = newIncludeHistory;
                 EditorPrefs.SetBool("WelteVia_IncludeHistory", _includeHistory);
+                Repaint();
+            }
+            bool newIncludeSceneInfo = EditorGUILayout.ToggleLeft("Scene", _includeSceneInfo, GUILayout.Width(70));
+            if (newIncludeSceneInfo != _includeSceneInfo)
+            {
+                _includeSceneInfo = newIncludeSceneInfo;
+                EditorPrefs.SetBool("WelteVia_IncludeSceneInfo", _includeSceneInfo);
+                _cachedSceneInfoLength = _includeSceneInfo ? SceneManagerUtils.GenerateSceneDescriptionForPrompt().Length : 0;
                 Repaint();
             }
             GUILayout.FlexibleSpace();
@@ -1403,9 +1413,9 @@ namespace WelteVia
         /// <returns>True if a valid model is selected, false otherwise</returns>
         public bool GetSelectedModelName(out string modelName)
         {
-            if (selectedModelIndex >= 0 && selectedModelIndex < modelDisplayNames.Length)
+            if (selectedModelIndex >= 0 && selectedModelIndex < models.Count)
             {
-                modelName = modelDisplayNames[selectedModelIndex];
+                modelName = models[selectedModelIndex].Name;
                 return true;
             }
             
@@ -2455,7 +2465,7 @@ namespace WelteVia
             Repaint();
             
             // Get history directory and file
-            string installPath = System.IO.Path.Combine(Application.dataPath, "..", "Library/WelteVia", "ChatHistory");
+            string installPath = Config.ChatHistoryDirectory;
             string filename = $"history_{conversationId}.json";
             string filePath = System.IO.Path.Combine(installPath, filename);
             

@@ -192,4 +192,13 @@ namespace WelteVia
             menu.ShowAsContext();
         }
     }
+
+    // A saved conversation as listed in the history popup
+    internal class ConversationMetadata
+    {
+        public string ConversationId;
+        public string FilePath;
+        public DateTime LastModified;
+        public string DisplayName;
+    }
 }

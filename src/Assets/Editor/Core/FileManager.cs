@@ -6,8 +6,7 @@ using System.Linq;
 using System.IO;
 using System.Text.RegularExpressions;
 
-using OllamaApi;
-using WelteVia.Config;
+using static WelteVia.Config;
 
 namespace WelteVia
 {
@@ -31,7 +30,7 @@ namespace WelteVia
             Func<List<ChatMessage>, List<OllamaApi.ChatMessage>> convertHistoryMessagesToApiMessagesCallback,
             bool initialIsVerifyingFileCount,
             int initialVerifiedFileCount,
-            Action<string> onChunkReceived
+            Action<string> onChunkReceived = null
         )
         {
             FileDropResult result = new FileDropResult

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
-using WelteVia.Config; // For ProjectFileIndex and ProjectFile
+using static WelteVia.Config; // For ProjectFileIndex and ProjectFile
 
 namespace WelteVia
 {

@@ -373,7 +373,7 @@ This means there are GameObjects 'Main/Camera' and 'Main/Camera/Left'.
             string currentPath = string.IsNullOrEmpty(path) ? current.name : $"{path}/{current.name}";
 
             // Split name by spaces, underscores, hyphens, and capital letters
-            var words = SplitWords(current.name);
+            var words = SplitWords(currentPath.Replace('/', ' '));
             List<int> indexList = new List<int>();
             foreach (var word in words)
             {

@@ -20,6 +20,16 @@ namespace WelteVia
         public List<(string relativePath, long size)> ConstituentFiles;
     }
 
+    // Result of a file/folder drop handled by FileManager.HandleFileDrop
+    internal class FileDropResult
+    {
+        public List<FileInfoData> AttachedFiles;
+        public long CurrentTotalAttachedFileSize;
+        public bool IsVerifyingFileCount;
+        public int VerifiedFileCount;
+        public bool RepaintNeeded;
+    }
+
  
 
  
