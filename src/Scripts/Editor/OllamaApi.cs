@@ -327,7 +327,7 @@ namespace WelteVia
                             {
                                 if (cancellationToken.IsCancellationRequested)
                                 {
-                                    break;
+                                    throw new TaskCanceledException();
                                 }
                                 if (string.IsNullOrWhiteSpace(line))
                                 {
