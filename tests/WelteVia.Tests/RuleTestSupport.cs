@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading.Tasks;
 using UnityStandIn;
 using Xunit;
@@ -8,9 +9,11 @@ namespace WelteVia.Tests
 {
     static class RuleTestSupport
     {
-        // A fresh Unity project folder (with Assets/) opened in the stand-in editor; returns the folder.
+        // A fresh Unity project folder (with Assets/) opened in the stand-in editor, as at an editor start:
+        // the Agent window's conversation is not carried over from an earlier test. Returns the folder.
         public static string NewProject()
         {
+            typeof(WelteViaWindow).GetField("_persistentHistory", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             string folder = Path.Combine(Path.GetTempPath(), "welteviatest-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(folder, "Assets"));
             EditorLoop.OpenProject(folder);

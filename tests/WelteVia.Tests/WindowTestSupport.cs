@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using OllamaStandIn;
 using UnityStandIn;
@@ -31,16 +30,9 @@ namespace WelteVia.Tests
             return port;
         }
 
-        // A fresh project, as at an editor start: the Agent window's conversation is not carried over from an earlier test.
-        public static string NewProject()
-        {
-            typeof(WelteViaWindow).GetField("_persistentHistory", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            return RuleTestSupport.NewProject();
-        }
-
         public static string OpenAgent()
         {
-            string project = NewProject();
+            string project = RuleTestSupport.NewProject();
             Assert.True(EditorLoop.Menu("Window/WelteVia/Agent"));
             return project;
         }
