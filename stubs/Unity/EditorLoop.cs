@@ -83,7 +83,7 @@ namespace UnityStandIn
             EditorWindow.focusedWindow = null;
             DragAndDrop.paths = Array.Empty<string>();
 
-            context = new MainThreadContext();
+            context ??= new MainThreadContext(); // work still queued from before goes on (it may hold the plug-in's request slots)
             SynchronizationContext.SetSynchronizationContext(context);
 
             ProjectPath = folder;
