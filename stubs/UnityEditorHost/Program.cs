@@ -1,4 +1,4 @@
-// The host program: does the Unity Editor's part for the plug-in over the Unity stand-in's EditorLoop.
+// Plain stand-in for the Unity Editor as the plug-in's host program: it does the Editor's part over the Unity stand-in's EditorLoop.
 // Opens a Unity project folder, keeps the editor loop running, and runs commands read from standard input.
 using System;
 using System.Collections.Concurrent;
