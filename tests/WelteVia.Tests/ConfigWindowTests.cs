@@ -66,7 +66,7 @@ namespace WelteVia.Tests
         [Fact]
         public void FineTuneDatasetAndModelfileUseTheChosenModel()
         {
-            using var ollama = StartOllama("llama3:8b");
+            using var ollama = StartOllama("llama3:8b", "all-minilm:latest");
             string project = IndexedProject();
             Assert.True(EditorLoop.Menu("Window/WelteVia/Agent"));
             Assert.True(WaitFor("Popup = \"llama3:8b"));
@@ -81,6 +81,17 @@ namespace WelteVia.Tests
             Assert.Contains(rows, r => r.Contains("public class Player"));
             string modelfile = File.ReadAllText(Library(project, "Modelfile"));
             Assert.StartsWith("FROM llama3:8b\n", modelfile);
+            Assert.Contains("PARAMETER num_ctx 2048", modelfile);
+
+            // A model chosen in the Agent window, which is then closed: a new editor start builds from Config alone
+            Assert.True(EditorLoop.Choose("all-minilm:latest"));
+            EditorLoop.OpenProject(project);
+            File.Delete(Library(project, "Modelfile"));
+            Assert.True(EditorLoop.Menu("Window/WelteVia/Config"));
+            Assert.True(EditorLoop.Click("Build Fine-Tune Dataset"));
+            Assert.True(EditorLoop.RunUntil(() => File.Exists(Library(project, "Modelfile")), 10));
+            modelfile = File.ReadAllText(Library(project, "Modelfile"));
+            Assert.StartsWith("FROM all-minilm:latest\n", modelfile);
             Assert.Contains("PARAMETER num_ctx 2048", modelfile);
         }
 

@@ -1396,6 +1396,7 @@ namespace WelteVia
                 if (selectedModelData.ModifiedDate != DateTime.MinValue) sb.Append($"<b>Modified:</b> {selectedModelData.ModifiedDate}\n");
                 modelDetails = sb.ToString();
                 _selectedModelContextTokens = selectedModelData.ContextTokens;
+                EditorPrefs.SetString("WelteVia_SelectedModel", selectedModelData.Name); // read by Config's fine-tune build
             }
             else
             {
