@@ -93,11 +93,13 @@ namespace WelteVia {
                     }
                     else
                     {
-                        // No '[COMMAND]' found at all => it's safe to stream all
+                        // No '[COMMAND]' found at all => it's safe to stream all but a partial tag at the end
                         lock (_bufferLock)
                         {
-                            onChunkReceived?.Invoke(_commandBuffer);
-                            _commandBuffer = "";
+                            int keep = "[COMMAND]".Length - 1;
+                            while (keep > 0 && !_commandBuffer.EndsWith("[COMMAND]".Substring(0, keep), StringComparison.Ordinal)) keep--;
+                            onChunkReceived?.Invoke(_commandBuffer.Substring(0, _commandBuffer.Length - keep));
+                            _commandBuffer = _commandBuffer.Substring(_commandBuffer.Length - keep);
                         }
                         // Done for this cycle
                         break;
@@ -283,7 +285,7 @@ namespace WelteVia {
                                         else if (fieldInfo != null)
                                             actualValue = fieldInfo.GetValue(comp);
                                         // Compare the actual value with the filter value
-                                        if (actualValue == null || !actualValue.Equals(kv.Value))
+                                        if (actualValue == null || Convert.ToString(actualValue, System.Globalization.CultureInfo.InvariantCulture) != Convert.ToString(kv.Value, System.Globalization.CultureInfo.InvariantCulture))
                                         {
                                             allPropsMatch = false;
                                             break;
@@ -450,7 +452,7 @@ namespace WelteVia {
                                 ["END_LINE"] = req.END_LINE
                             };
                             var fileReadResult = await ReadFile(fakeParams, fileResult);
-                            sb.AppendLine(fileReadResult.Output);
+                            sb.AppendLine(fileReadResult.Success ? fileReadResult.Output : fileReadResult.Error);
                         }
                         else
                         {
@@ -473,7 +475,7 @@ namespace WelteVia {
                     fakeParams["END_LINE"] = req.END_LINE;
                     var fileResult = new CommandResult();
                     var fileReadResult = await ReadFile(fakeParams, fileResult);
-                    sb.AppendLine(fileReadResult.Output);
+                    sb.AppendLine(fileReadResult.Success ? fileReadResult.Output : fileReadResult.Error);
                 }
                 else
                 {
@@ -733,6 +735,10 @@ namespace WelteVia {
                 {
                     throw new Exception($"Missing required keys in command JSON: {json}");
                 }
+                // JsonUtility skips dictionaries, so the property filters are read with Json.NET
+                obj.parameters.COMPONENTS_PROPERTIES_FILTERS = Newtonsoft.Json.Linq.JObject.Parse(json)["parameters"]?["COMPONENTS_PROPERTIES_FILTERS"]?
+                    .ToObject<List<Dictionary<string, Dictionary<string, object>>>>()?
+                    .Select(filter => filter.ToDictionary(kv => kv.Key, kv => (object)kv.Value)).ToList();
                 return new CommandJson
                 {
                     command = obj.command,

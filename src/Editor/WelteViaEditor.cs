@@ -107,7 +107,7 @@ namespace WelteVia
         void OnEnable()
         {
             Debug.Log("Config: OnEnable");
-            prompt = "You are an expert assistant in game development with Unity and C#.";
+            prompt = EditorPrefs.GetString(PrefKey, "You are an expert assistant in game development with Unity and C#.");
             EditorPrefs.SetString(PrefKey, prompt);
 
             _userApiKey = EditorPrefs.GetString(UserApiKeyPrefKey, "");
@@ -652,7 +652,7 @@ namespace WelteVia
             {
                 string fullPath = Path.Combine(Directory.GetParent(Application.dataPath).FullName, file.Path);
                 
-                if (File.Exists(fullPath) && !Directory.Exists(fullPath) && new FileInfo(fullPath).Length > 0)
+                if (File.Exists(fullPath) && !Directory.Exists(fullPath) && new FileInfo(fullPath).Length > 0 && IsSupportedFileType(file.Name))
                 {
                     validFiles.Add(file.Path);
                 }
@@ -672,6 +672,7 @@ namespace WelteVia
                 {
                     Debug.Log("All batches processed!");
                     currentBatch = 0;
+                    isEmbedding = false;
                     return;
                 }
             }
@@ -1069,12 +1070,13 @@ namespace WelteVia
             src = src.Replace("\\", "\\\\")
                      .Replace("\"", "\\\"")
                      .Replace("\n", "\\n")
-                     .Replace("\r", "\\r");
+                     .Replace("\r", "\\r")
+                     .Replace("\t", "\\t");
             // strip NULs & other low-control chars that JsonUtility can't parse
             src = Regex.Replace(src, @"[\u0000-\u0008\u000B\u000C\u000E-\u001F]", "");
             /* truncate ridiculously large lines to 16 000 chars to avoid tokenizer death */
             if (src.Length > 16000)
-            src = src.Substring(0, 16000);
+            src = src.Substring(0, 16000).TrimEnd('\\'); // no half escape before the closing quote
             return src;
         }
 

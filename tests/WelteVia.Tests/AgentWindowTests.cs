@@ -55,6 +55,7 @@ namespace WelteVia.Tests
             var saved = new History();
             saved.AddUser("What is a prefab?");
             saved.AddAssistantPlaceholder().content = "A reusable GameObject.";
+            saved.AddUser("", "--- BEGIN FILE NUMBER 1: Player.cs ---", 0, 1); // sent with attachments only
             ChatHistoryManager.SaveConversationHistory(saved);
             EditorPrefs.SetString("WelteVia_CurrentConversationId", saved.ConversationId);
             Assert.True(EditorLoop.Menu("Window/WelteVia/Agent"));

@@ -15,7 +15,10 @@ namespace WelteVia.Tests
             NewProject();
             var history = new History();
             history.AddUser("Why does it fall?", "Why does it fall?\n--- BEGIN FILE NUMBER 1: Mover.cs ---", 0, 1);
-            history.AddAssistantPlaceholder().content = "Gravity: \"mass\" × g.";
+            var answer = history.AddAssistantPlaceholder();
+            answer.content = "Gravity: \"mass\" × g.";
+            answer.Cost = 0.0123M;
+            answer.CommandExecutions.Add(new CommandExecution { Command = "weltevia_read_files", Result = "File: Mover.cs", Success = true });
             ChatHistoryManager.SaveConversationHistory(history);
 
             var processed = new List<string>();
@@ -26,6 +29,9 @@ namespace WelteVia.Tests
             var user = loaded.Messages[0];
             Assert.Equal((history.Messages[0].fullContent, 1, "Attached 1 files"), (user.fullContent, user.clientActualFileCount, user.attachmentSummary));
             Assert.Equal(new[] { "Gravity: \"mass\" × g." }, processed); // answers are scanned for code blocks
+            Assert.Equal(0.0123M, loaded.Messages[1].Cost);
+            var execution = Assert.Single(loaded.Messages[1].CommandExecutions);
+            Assert.Equal(("weltevia_read_files", "File: Mover.cs", true), (execution.Command, execution.Result, execution.Success));
         }
 
         [Fact]

@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
 using UnityEditor;
 using UnityStandIn;
 using Xunit;
@@ -42,6 +44,12 @@ namespace WelteVia.Tests
 
             string printed = StandardOutput(() => Assert.True(EditorLoop.Click("CHANGE")));
             Assert.Contains("[OpenURL] https://dashboard.vendor.example", printed);
+
+            // A prompt saved earlier is kept when scripts reload
+            EditorPrefs.SetString("WelteVia_SystemPrompt", "Answer briefly.");
+            EditorLoop.Reload();
+            Assert.Contains("TextArea = \"Answer briefly.\" [disabled]", EditorLoop.Screen());
+            Assert.Equal("Answer briefly.", Config.GetSystemPrompt());
         }
 
         [Fact]
@@ -68,17 +76,24 @@ namespace WelteVia.Tests
         {
             using var ollama = StartOllama("llama3:8b", "all-minilm:latest");
             string project = IndexedProject();
+            // A file with tabs, and one whose escaped text is cut right after an escape's backslash
+            Write(Path.Combine(project, "Assets", "Tabbed.cs"), "class Tabbed\n{\n\tint x;\n}");
+            Write(Path.Combine(project, "Assets", "Long.txt"), new string('a', 15999) + "\"quoted\"");
             Assert.True(EditorLoop.Menu("Window/WelteVia/Agent"));
             Assert.True(WaitFor("Popup = \"llama3:8b"));
             Assert.True(EditorLoop.Choose("llama3:8b"));
 
             Assert.True(EditorLoop.Menu("Window/WelteVia/Config"));
-            Assert.True(EditorLoop.Click("Build Fine-Tune Dataset"));
+            Assert.True(EditorLoop.Click("Refresh Index"));
+            Assert.True(EditorLoop.RunUntil(() => EditorLoop.Click("Build Fine-Tune Dataset"), 10));
             Assert.True(EditorLoop.RunUntil(() => File.Exists(Library(project, "Modelfile")), 10));
 
-            string[] rows = File.ReadAllLines(Library(project, "FineTuneData.jsonl"));
-            Assert.Equal(2, rows.Length);
-            Assert.Contains(rows, r => r.Contains("public class Player"));
+            var texts = File.ReadAllLines(Library(project, "FineTuneData.jsonl"))
+                .Select(r => JsonDocument.Parse(r).RootElement.GetProperty("text").GetString()).ToArray();
+            Assert.Equal(4, texts.Length);
+            Assert.Contains(texts, t => t.Contains("public class Player"));
+            Assert.Contains("class Tabbed\n{\n\tint x;\n}", texts);
+            Assert.Contains(new string('a', 15999), texts);
             string modelfile = File.ReadAllText(Library(project, "Modelfile"));
             Assert.StartsWith("FROM llama3:8b\n", modelfile);
             Assert.Contains("PARAMETER num_ctx 2048", modelfile);
@@ -100,14 +115,29 @@ namespace WelteVia.Tests
         {
             using var ollama = StartOllama("all-minilm:latest");
             string project = IndexedProject();
-            Assert.True(EditorLoop.Menu("Window/WelteVia/Config"));
-            Assert.True(EditorLoop.Click("Build Embeddings"));
-            Assert.True(EditorLoop.RunUntil(() => EditorLoop.Screen().Contains("Label \"Embedded: 2\""), 10));
-            EditorLoop.RunFor(0.5);
+            // A binary asset, and so many empty files that the index passes one batch (1000) with few files to embed
+            File.WriteAllBytes(Path.Combine(project, "Assets", "Icon.png"), Enumerable.Range(0, 64).Select(i => (byte)(i * 37)).ToArray());
+            for (int i = 0; i < 1000; i++)
+                Write(Path.Combine(project, "Assets", "Empty", i + ".txt"), "");
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // a decimal comma
+            try
+            {
+                Assert.True(EditorLoop.Menu("Window/WelteVia/Config"));
+                Assert.True(EditorLoop.Click("Refresh Index"));
+                Assert.True(EditorLoop.RunUntil(() => EditorLoop.Click("Build Embeddings"), 10));
+                Assert.True(EditorLoop.RunUntil(() => EditorLoop.Screen().Contains("Label \"Embedded: 2\"") && !EditorLoop.Screen().Contains("Embedding..."), 10), EditorLoop.Screen());
+                EditorLoop.RunFor(0.5);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             var saved = UnityEngine.JsonUtility.FromJson<Config.ProjectEmbeddings>(File.ReadAllText(Library(project, "Embeddings.jsonl")));
             Assert.Equal(new[] { "Assets/Notes.md", "Assets/Scripts/Player.cs" }, saved.FileEmbeddings.Select(e => e.Path.Replace('\\', '/')).OrderBy(p => p));
-            Assert.All(saved.FileEmbeddings, e => Assert.Equal(OllamaStandIn.OllamaStandInServer.EmbeddingLength, e.Embedding.Count));
+            // Each vector is the model's for the file's own text (Notes.md has a line break)
+            Assert.All(saved.FileEmbeddings, e => Assert.Equal(OllamaStandIn.OllamaStandInServer.Embed(File.ReadAllText(Path.Combine(project, e.Path))), e.Embedding));
         }
     }
 }

@@ -42,6 +42,12 @@ namespace WelteVia.Tests
             Assert.True(result.Success);
             Assert.Contains("alpha", result.Output);
             Assert.Equal(first + second, streamed.ToString());
+
+            // The opening tag itself split between two chunks
+            Assert.Empty(Send(" Once more [COMM"));
+            Assert.EndsWith("Done. Once more ", streamed.ToString());
+            Assert.True(Assert.Single(Send("AND]" + first.Substring(first.IndexOf('{')) + second)).Success);
+            Assert.Equal(2, executed.Count);
         }
 
         [Fact]
@@ -53,12 +59,14 @@ namespace WelteVia.Tests
             var index = new Config.ProjectFileIndex();
             index.Files.Add(new Config.ProjectFile { Name = "PlayerMove.cs", Path = "Assets/Scripts/PlayerMove.cs" });
             index.Files.Add(new Config.ProjectFile { Name = "EnemyAI.cs", Path = "Assets/Scripts/EnemyAI.cs" });
+            index.Files.Add(new Config.ProjectFile { Name = "Deleted.cs", Path = "Assets/Scripts/Deleted.cs" });
             ProjectIndexService.UpdateIndex(index);
 
             var result = Command("""
                 {"command": "weltevia_read_files", "parameters": {"REQUESTS": [
                     {"FILE_NAME_REGEX": "^Player.*\\.cs$"},
-                    {"PATH": "Assets/Scripts/EnemyAI.cs", "START_LINE": 2, "END_LINE": 3}]}}
+                    {"PATH": "Assets/Scripts/EnemyAI.cs", "START_LINE": 2, "END_LINE": 3},
+                    {"FILE_NAME_REGEX": "^Deleted"}, {"PATH": "Assets/Scripts/Missing.cs"}]}}
                 """);
 
             Assert.True(result.Success);
@@ -66,6 +74,8 @@ namespace WelteVia.Tests
             Assert.Contains("File: Assets/Scripts/EnemyAI.cs\nLines 2-3 of 4:\n```csharp\nenemy 2\nenemy 3\n```", result.Output);
             Assert.DoesNotContain("enemy 1", result.Output);
             Assert.DoesNotContain("enemy 4", result.Output);
+            Assert.Contains("File not found: " + Path.Combine(folder, "Assets/Scripts/Deleted.cs"), result.Output);
+            Assert.Contains("File not found: Assets/Scripts/Missing.cs", result.Output);
         }
 
         [Fact]
@@ -123,6 +133,12 @@ namespace WelteVia.Tests
             }
             Assert.Contains("Component: UnityEngine.Transform", byName.Output);
             Assert.DoesNotContain("UnityEngine.Transform", byComponent.Output);
+
+            // Property filters keep the objects whose component has those values
+            var byProperty = Command("""{"command": "weltevia_read_objects", "parameters": {"COMPONENTS_PROPERTIES_FILTERS": [{"Shooter": {"ammo": 3}}]}}""");
+            var byOtherValue = Command("""{"command": "weltevia_read_objects", "parameters": {"COMPONENTS_PROPERTIES_FILTERS": [{"Shooter": {"ammo": 4}}]}}""");
+            Assert.StartsWith("Matched 1 GameObjects.\nGameObject: Gun ", byProperty.Output);
+            Assert.StartsWith("Matched 0 GameObjects.", byOtherValue.Output);
         }
     }
 }

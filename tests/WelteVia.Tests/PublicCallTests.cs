@@ -48,6 +48,20 @@ namespace WelteVia.Tests
             int stoppedAt = endless[0];
             EditorLoop.RunFor(0.1);
             Assert.Equal(stoppedAt, endless[0]);
+
+            // A step that throws ends the coroutine
+            var failing = new FailingRoutine();
+            EditorCoroutine.Start(failing);
+            EditorLoop.RunFor(0.1);
+            Assert.Equal(1, failing.Steps);
+        }
+
+        class FailingRoutine : IEnumerator
+        {
+            public int Steps;
+            public object Current => null;
+            public bool MoveNext() { Steps++; throw new System.InvalidOperationException("step failed"); }
+            public void Reset() { }
         }
 
         // An editor window of another package that draws with EditorUtilities

@@ -2111,9 +2111,9 @@ namespace WelteVia
                         bool valid = true;
                         foreach (var msg in loadedConversation.Messages)
                         {
-                            if (msg == null || string.IsNullOrEmpty(msg.content))
+                            if (msg == null || msg.content == null)
                             {
-                                Debug.LogError("[LoadHistory] Found null or empty message in loaded conversation!");
+                                Debug.LogError("[LoadHistory] Found null message in loaded conversation!");
                                 valid = false;
                                 break;
                             }

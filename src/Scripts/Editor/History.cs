@@ -167,18 +167,19 @@ namespace WelteVia
 
         public string attachmentSummary; 
         
-        public decimal Cost { get; set; }
+        [UnityEngine.SerializeField] private double cost; // JsonUtility keeps fields, not properties or decimals
+        public decimal Cost { get => (decimal)cost; set => cost = (double)value; }
         
-        public List<CommandExecution> CommandExecutions { get; set; } = new List<CommandExecution>();
+        public List<CommandExecution> CommandExecutions = new List<CommandExecution>();
     }
     
     [Serializable]
     public class CommandExecution
     {
-        public string Command { get; set; }
-        public string Result { get; set; }
-        public bool Success { get; set; }
-        public string Timestamp { get; set; }
+        public string Command;
+        public string Result;
+        public bool Success;
+        public string Timestamp;
     }
     
     /// <summary>

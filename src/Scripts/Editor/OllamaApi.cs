@@ -171,7 +171,7 @@ namespace WelteVia
 
                 for (int i = 0; i < values.Length; i++)
                 {
-                    if (float.TryParse(values[i].Trim(), out float value))
+                    if (float.TryParse(values[i].Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float value))
                     {
                         result.Add(value);
                     }
@@ -579,7 +579,7 @@ namespace WelteVia
             if (string.IsNullOrEmpty(input))
                 return string.Empty;
 
-            // Remove control characters and escape special characters
+            // Remove control characters (JsonUtility escapes the rest when the request is serialized)
             var sb = new StringBuilder(input.Length);
 
             foreach (char c in input)
@@ -588,19 +588,7 @@ namespace WelteVia
                 if ((c < 32 || c == 127) && c != '\n' && c != '\r' && c != '\t')
                     continue;
 
-                // Handle special characters that could break JSON
-                if (c == '\\')
-                    sb.Append("\\\\");
-                else if (c == '"')
-                    sb.Append("\\\"");
-                else if (c == '\n')
-                    sb.Append("\\n");
-                else if (c == '\r')
-                    sb.Append("\\r");
-                else if (c == '\t')
-                    sb.Append("\\t");
-                else
-                    sb.Append(c);
+                sb.Append(c);
             }
 
             return sb.ToString();

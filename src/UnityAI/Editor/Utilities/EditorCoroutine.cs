@@ -50,13 +50,19 @@ namespace WelteVia
 
 		private void Update()
 		{
-			// Execute one step of the coroutine
-			bool hasMore = routine.MoveNext();
-			
-			// If no more work, stop the coroutine
-			if (!hasMore)
+			bool hasMore = false;
+			try
 			{
-				Stop();
+				// Execute one step of the coroutine
+				hasMore = routine.MoveNext();
+			}
+			finally
+			{
+				// If no more work, or the step threw, stop the coroutine
+				if (!hasMore)
+				{
+					Stop();
+				}
 			}
 		}
 
