@@ -63,7 +63,7 @@ namespace WelteVia
                 return fetchedModels; // Return empty list if no key
             }
 
-            // ★ セマフォで同時リクエスト数を制限
+            // Limit concurrent requests with the semaphore
             await RequestSemaphore.WaitAsync();
             try
             {
@@ -268,13 +268,13 @@ namespace WelteVia
 
         // --- Data Structures for JSON ---
         // Models Response
-        [System.Serializable] private class OpenAIModelListResponse { public string объекt; public List<OpenAIModelInfo> data; }
-        [System.Serializable] private class OpenAIModelInfo { public string id; public string объекt; public long created; public string owned_by; }
+        [System.Serializable] private class OpenAIModelListResponse { public string @object; public List<OpenAIModelInfo> data; }
+        [System.Serializable] private class OpenAIModelInfo { public string id; public string @object; public long created; public string owned_by; }
 
         // Chat Request/Response
         [System.Serializable] private class OpenAIChatRequest { public string model; public List<OpenAIMessage> messages; public bool stream = true; }
         [System.Serializable] private class OpenAIMessage { public string role; public string content; }
-        [System.Serializable] private class OpenAIStreamResponse { public string id; public string ObjectType; public long created; public string model; public List<OpenAIChoice> choices; }
+        [System.Serializable] private class OpenAIStreamResponse { public string id; public string @object; public long created; public string model; public List<OpenAIChoice> choices; }
         [System.Serializable] private class OpenAIChoice { public OpenAIDelta delta; public int? index; public string finish_reason; }
         [System.Serializable] private class OpenAIDelta { public string role; public string content; }
     }

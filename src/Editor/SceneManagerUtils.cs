@@ -229,7 +229,7 @@ This means there are GameObjects 'Main/Camera' and 'Main/Camera/Left'.
                 }
             }
 
-            // 追加：JSON配列
+            // JSON array for this GameObject
             sb.Append("[");
 
             // 1. PathName
