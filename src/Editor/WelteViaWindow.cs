@@ -45,7 +45,7 @@ namespace WelteVia
         bool              scrollToBottom = false;
         List<FileInfoData> _attachedFiles = new List<FileInfoData>();
         Dictionary<string, string> _richTextCache = new Dictionary<string, string>();
-        private const float ToolbarH = 18f; // Height used in several buttons/inputs; extracted for magic-number lint
+        private const float ToolbarH = 18f; // Height used in several buttons/inputs
         static Dictionary<string, Vector2> _codeBlockScrollPositions; // For ScrollView GUID and current scroll pos
         private bool _includeSceneInfo = false; // Disabled by default
         private long _cachedSceneInfoLength = 0; // For inexpensive token warnings
@@ -207,7 +207,7 @@ namespace WelteVia
 
             if (!string.IsNullOrEmpty(conversationIdToLoad))
             {
-                // OPTIMIZED: Only load if history isn't already loaded for this conversation
+                // Only load if history isn't already loaded for this conversation
                 if (_currentHistory != null && 
                     _currentHistory.ConversationId == conversationIdToLoad && 
                     _currentHistory.Messages != null && 
@@ -415,7 +415,7 @@ namespace WelteVia
             float viewWidth = EditorGUIUtility.currentViewWidth - 40;
             int totalMessages = _currentHistory.Messages.Count;
             
-            // OPTIMIZED: Virtual scrolling - only show visible messages
+            // Virtual scrolling - only show visible messages
             int startIndex = 0;
             int endIndex = totalMessages - 1;
             
@@ -574,7 +574,7 @@ namespace WelteVia
             }
             else
             {
-                // Original code path for small message lists
+                // Small message lists: render every message
                 for (int i = 0; i < totalMessages; i++)
                 {
                     var message = _currentHistory.Messages[i];
@@ -754,15 +754,15 @@ namespace WelteVia
                     {
                         tokenLabelStyle.normal.textColor = Color.red;
                     }
-                    string estimatedTokensStr = ((decimal)estimatedTokensForDisplay / 1000000.0M).ToString("F3") + "M";
-                    string contextTokensStr = ((decimal)_selectedModelContextTokens / 1000000.0M).ToString("F3") + "M";
+                    string estimatedTokensStr = (estimatedTokensForDisplay / 1000000.0M).ToString("F3") + "M";
+                    string contextTokensStr = (_selectedModelContextTokens / 1000000.0M).ToString("F3") + "M";
                     GUILayout.Label("~" + estimatedTokensStr + "/" + contextTokensStr + " tokens", tokenLabelStyle);
                     showSpinner = exceedsContext && estimatedTokensForDisplay > 0;
                 }
                 else // Context not set or known, but we have an estimate based on history chars
                 {
                     tokenLabelStyle.normal.textColor = Color.yellow;
-                    string estimatedTokensStr = ((decimal)estimatedTokensForDisplay / 1000000.0M).ToString("F3") + "M";
+                    string estimatedTokensStr = (estimatedTokensForDisplay / 1000000.0M).ToString("F3") + "M";
                     GUILayout.Label("~" + estimatedTokensStr + "/?M tokens", tokenLabelStyle);
                     showSpinner = estimatedTokensForDisplay > 0; 
                 }
@@ -770,9 +770,7 @@ namespace WelteVia
                 if (models[selectedModelIndex].InputTokenPrice > 0 || models[selectedModelIndex].OutputTokenPrice > 0)
                 {
                     // Prices are per 1K tokens
-                    decimal currentTokensForPriceCalc = (decimal)estimatedTokensForDisplay; // Already calculated above, same thing
-                    
-                    decimal workingEstCost = (currentTokensForPriceCalc / 1000.0M) * models[selectedModelIndex].InputTokenPrice;
+                    decimal workingEstCost = (estimatedTokensForDisplay / 1000.0M) * models[selectedModelIndex].InputTokenPrice;
                     GUILayout.Label($"Est. Next Input: ${workingEstCost:F2}", EditorStyles.miniLabel);
                 }
             }
@@ -1538,9 +1536,9 @@ namespace WelteVia
 
         private DirectoryProcessingResult AggregateDirectoryContentRecursive(string directoryPath, string baseDirectoryNameForPrompt, int currentFileNumber)
         {
-            // The DirectoryProcessingResult constructor will set isEligibleForAggregation = true, FileCount = 0, etc.
+            // The DirectoryProcessingResult constructor sets FileCount = 0, an empty AggregatedContent, etc.
             DirectoryProcessingResult result = new DirectoryProcessingResult(true, currentFileNumber);
-            Debug.Log($"[Aggregator_V3] Processing directory: {directoryPath} for base '{baseDirectoryNameForPrompt}' starting with file number {currentFileNumber}");
+            Debug.Log($"[AggregateDirectoryContentRecursive] Processing directory: {directoryPath} for base '{baseDirectoryNameForPrompt}' starting with file number {currentFileNumber}");
 
             // Get files and sizes directly to avoid GetFiles matching .meta files with partial extension
             try
@@ -1552,7 +1550,7 @@ namespace WelteVia
                     // Skip .meta files explicitly
                     if (System.IO.Path.GetExtension(path).ToLowerInvariant() == ".meta")
                     {
-                        Debug.Log($"[Aggregator_V3] Skipped .meta file: {System.IO.Path.GetFileName(path)}");
+                        Debug.Log($"[AggregateDirectoryContentRecursive] Skipped .meta file: {System.IO.Path.GetFileName(path)}");
                         continue;
                     }
                     try
@@ -1560,9 +1558,9 @@ namespace WelteVia
                         var fi = new System.IO.FileInfo(path);
                         fileInfos.Add((path, fi.Length));
                     }
-                    catch (Exception ex_fileinfo)
+                    catch (Exception ex)
                     {
-                        Debug.LogWarning($"[Aggregator_V3] Could not get FileInfo for {path}, skipping: {ex_fileinfo.Message}");
+                        Debug.LogWarning($"[AggregateDirectoryContentRecursive] Could not get FileInfo for {path}, skipping: {ex.Message}");
                     }
                 }
 
@@ -1571,49 +1569,48 @@ namespace WelteVia
                 foreach (var fileTuple in fileInfos)
                 {
                     string filePath = fileTuple.path;
-                    var currentFileTruePath = filePath;
                     try {
-                        FileInfo fi = new FileInfo(currentFileTruePath);
+                        FileInfo fi = new FileInfo(filePath);
                         if (fi.Length == 0) {
-                            Debug.Log($"[Aggregator_V3] Skipped empty file: {fi.Name}");
+                            Debug.Log($"[AggregateDirectoryContentRecursive] Skipped empty file: {fi.Name}");
                             continue;
                         }
                         if (fi.Length > MaxFileSize) { // MaxFileSize is const
-                            Debug.Log($"[Aggregator_V3] Skipped oversized file: {fi.Name}");
+                            Debug.Log($"[AggregateDirectoryContentRecursive] Skipped oversized file: {fi.Name}");
                             continue;
                         }
                         if (_currentTotalAttachedFileSize + result.TotalSize + fi.Length > MaxTotalAttachedFileSize && result.FileCount > 0) {
-                            Debug.LogWarning($"[Aggregator_V3] Max total file size reached. Skipping {fi.Name}.");
+                            Debug.LogWarning($"[AggregateDirectoryContentRecursive] Max total file size reached. Skipping {fi.Name}.");
                             return result;
                         }
                         if (!(new[] { ".txt", ".cs", ".js", ".ts", ".py", ".md", ".json", ".xml", ".html", ".css", ".shader", ".unity" }.Contains(fi.Extension.ToLowerInvariant()))) {
-                            Debug.Log($"[Aggregator_V3] Skipped unsupported extension: {fi.Name}");
+                            Debug.Log($"[AggregateDirectoryContentRecursive] Skipped unsupported extension: {fi.Name}");
                             continue;
                         }
 
-                        string fileContent = System.IO.File.ReadAllText(currentFileTruePath);
-                        string language = GetLanguageFromFileName(System.IO.Path.GetFileName(currentFileTruePath));
+                        string fileContent = System.IO.File.ReadAllText(filePath);
+                        string language = GetLanguageFromFileName(System.IO.Path.GetFileName(filePath));
 
-                        result.AggregatedContent.AppendLine($"--- BEGIN FILE NUMBER {result.NextFileNumber}: {currentFileTruePath} ---");
+                        result.AggregatedContent.AppendLine($"--- BEGIN FILE NUMBER {result.NextFileNumber}: {filePath} ---");
                         result.AggregatedContent.AppendLine("Language: " + language);
                         result.AggregatedContent.AppendLine("Content:");
                         result.AggregatedContent.AppendLine("```" + language);
                         result.AggregatedContent.AppendLine(fileContent);
                         result.AggregatedContent.AppendLine("```");
-                        result.AggregatedContent.AppendLine($"--- END FILE NUMBER {result.NextFileNumber}: {currentFileTruePath} ---");
+                        result.AggregatedContent.AppendLine($"--- END FILE NUMBER {result.NextFileNumber}: {filePath} ---");
                         result.AggregatedContent.AppendLine();
 
                         result.TotalSize += fi.Length;
                         result.FileCount++;
-                        result.ConstituentFiles.Add((currentFileTruePath, fi.Length));
+                        result.ConstituentFiles.Add((filePath, fi.Length));
                         result.NextFileNumber++;
                     }
-                    catch (Exception ex_file_read_size) {
-                        Debug.LogError($"[Aggregator_V3] Error reading file {currentFileTruePath}: {ex_file_read_size.Message}");
+                    catch (Exception ex) {
+                        Debug.LogError($"[AggregateDirectoryContentRecursive] Error reading file {filePath}: {ex.Message}");
                     }
                 }
-            } catch (Exception ex_getfiles) {
-                 Debug.LogError($"Error accessing files in directory {directoryPath}: {ex_getfiles.Message}");
+            } catch (Exception ex) {
+                 Debug.LogError($"Error accessing files in directory {directoryPath}: {ex.Message}");
             }
 
             try
@@ -1629,8 +1626,8 @@ namespace WelteVia
                     result.NextFileNumber = subDirResult.NextFileNumber;
                     if (subDirResult.ConstituentFiles != null) result.ConstituentFiles.AddRange(subDirResult.ConstituentFiles);
                 }
-            } catch (Exception ex_subdir) {
-                 Debug.LogError($"Error accessing subdirectories in {directoryPath}: {ex_subdir.Message}");
+            } catch (Exception ex) {
+                 Debug.LogError($"Error accessing subdirectories in {directoryPath}: {ex.Message}");
             }
             
             return result;
@@ -1889,8 +1886,8 @@ namespace WelteVia
                         Debug.Log($"[StreamChatResponse] Estimated outputTokens: {outputTokens}");
                         
                         // Prices are per 1K tokens
-                        decimal workingCostInput = ((decimal)actualInputTokens / 1000.0M) * currentModel.InputTokenPrice;
-                        decimal workingCostOutput = ((decimal)outputTokens / 1000.0M) * currentModel.OutputTokenPrice;
+                        decimal workingCostInput = (actualInputTokens / 1000.0M) * currentModel.InputTokenPrice;
+                        decimal workingCostOutput = (outputTokens / 1000.0M) * currentModel.OutputTokenPrice;
                         
                         assistantMessage.Cost = workingCostInput + workingCostOutput;
                         _totalSessionCost += assistantMessage.Cost; // Add to cumulative session cost
@@ -2320,10 +2317,10 @@ namespace WelteVia
             if (string.IsNullOrEmpty(messageContent)) return "";
             
             string messageHash = messageContent.GetHashCode().ToString();
-            if (_richTextCache.TryGetValue(messageHash, out string cachedHtml))
-                return cachedHtml;
+            if (_richTextCache.TryGetValue(messageHash, out string cachedRichText))
+                return cachedRichText;
             
-            string html = WelteViaWindowUIHelper.ToRichText(messageContent, codeBlockScrollPositions, true);
+            string richText = WelteViaWindowUIHelper.ToRichText(messageContent, codeBlockScrollPositions, true);
             
             // Enforce cache size limit
             if (_richTextCache.Count >= MaxCacheSize)
@@ -2342,8 +2339,8 @@ namespace WelteVia
                 }
             }
             
-            _richTextCache[messageHash] = html;
-            return html;
+            _richTextCache[messageHash] = richText;
+            return richText;
         }
 
         async Task SendCommandResultsToModel()
@@ -2466,9 +2463,9 @@ namespace WelteVia
             Repaint();
             
             // Get history directory and file
-            string installPath = Config.ChatHistoryDirectory;
+            string historyDir = Config.ChatHistoryDirectory;
             string filename = $"history_{conversationId}.json";
-            string filePath = System.IO.Path.Combine(installPath, filename);
+            string filePath = System.IO.Path.Combine(historyDir, filename);
             
             if (!System.IO.File.Exists(filePath))
             {

@@ -195,7 +195,7 @@ namespace WelteVia
         {
             DirectoryProcessingResult currentLevelResult = new DirectoryProcessingResult(true, currentFileNumber);
 
-            Debug.Log($"[Aggregator_V3] Processing directory: {directoryPath} for base '{baseDirectoryNameForPrompt}' starting with file number {currentFileNumber}");
+            Debug.Log($"[AggregateDirectoryContentRecursive] Processing directory: {directoryPath} for base '{baseDirectoryNameForPrompt}' starting with file number {currentFileNumber}");
 
             try
             {
@@ -207,7 +207,7 @@ namespace WelteVia
                     // Initial filtering for .meta files can happen before reading content
                     if (Path.GetExtension(filePathInCurrentLevel).ToLowerInvariant() == ".meta")
                     {
-                        Debug.Log($"[Aggregator_V3] Skipped .meta file: {Path.GetFileName(filePathInCurrentLevel)}");
+                        Debug.Log($"[AggregateDirectoryContentRecursive] Skipped .meta file: {Path.GetFileName(filePathInCurrentLevel)}");
                         continue;
                     }
                     try
@@ -217,7 +217,7 @@ namespace WelteVia
                     }
                     catch (Exception ex)
                     {
-                        Debug.LogWarning($"[Aggregator_V3] Could not get FileInfo for {filePathInCurrentLevel}, skipping: {ex.Message}");
+                        Debug.LogWarning($"[AggregateDirectoryContentRecursive] Could not get FileInfo for {filePathInCurrentLevel}, skipping: {ex.Message}");
                     }
                 }
 
@@ -231,18 +231,18 @@ namespace WelteVia
                     {
                         FileInfo fileInfoCurrentLevel = new FileInfo(filePathInCurrentLevel);
 
-                        if (fileInfoCurrentLevel.Length == 0) { Debug.Log($"[Aggregator_V3] Skipped empty file: {fileInfoCurrentLevel.Name}"); continue; }
-                        if (fileInfoCurrentLevel.Length > MaxFileSize) { Debug.Log($"[Aggregator_V3] Skipped oversized file: {fileInfoCurrentLevel.Name}"); continue; }
+                        if (fileInfoCurrentLevel.Length == 0) { Debug.Log($"[AggregateDirectoryContentRecursive] Skipped empty file: {fileInfoCurrentLevel.Name}"); continue; }
+                        if (fileInfoCurrentLevel.Length > MaxFileSize) { Debug.Log($"[AggregateDirectoryContentRecursive] Skipped oversized file: {fileInfoCurrentLevel.Name}"); continue; }
 
                         if (currentTotalAttachedFileSizeRefForLimitCheck + currentLevelResult.TotalSize + fileInfoCurrentLevel.Length > MaxTotalAttachedFileSize && currentLevelResult.FileCount > 0)
                         {
-                            Debug.LogWarning($"[Aggregator_V3] Max total file size reached. Skipping {fileInfoCurrentLevel.Name}.");
+                            Debug.LogWarning($"[AggregateDirectoryContentRecursive] Max total file size reached. Skipping {fileInfoCurrentLevel.Name}.");
                             return currentLevelResult;
                         }
 
                         if (!new string[] { ".txt", ".cs", ".js", ".ts", ".py", ".md", ".json", ".xml", ".html", ".css", ".shader", ".unity" }.Contains(fileInfoCurrentLevel.Extension.ToLowerInvariant()))
                         {
-                            Debug.Log($"[Aggregator_V3] Skipped unsupported extension: {fileInfoCurrentLevel.Name}");
+                            Debug.Log($"[AggregateDirectoryContentRecursive] Skipped unsupported extension: {fileInfoCurrentLevel.Name}");
                             continue;
                         }
 
@@ -266,7 +266,7 @@ namespace WelteVia
                     }
                     catch (Exception ex)
                     {
-                        Debug.LogError($"[Aggregator_V3] Error reading file {filePathInCurrentLevel}: {ex.Message}");
+                        Debug.LogError($"[AggregateDirectoryContentRecursive] Error reading file {filePathInCurrentLevel}: {ex.Message}");
                     }
                 }
             }
@@ -319,7 +319,7 @@ namespace WelteVia
         /// <param name="attachedFiles">The list of attached files for the session.</param>
         /// <param name="currentHistory">The current message history.</param>
         /// <returns>A tuple containing (bool found, int startLine, int endLine, string fileName).</returns>
-        public static (bool found, int lineOffset, int lineCount, string sourceIdentifier) FindCodeSnippetInAttachedFiles(string snippetContent, List<FileInfoData> attachedFiles, History currentHistory)
+        public static (bool found, int startLine, int endLine, string sourceIdentifier) FindCodeSnippetInAttachedFiles(string snippetContent, List<FileInfoData> attachedFiles, History currentHistory)
         {
             if (string.IsNullOrEmpty(snippetContent))
             {
@@ -340,11 +340,11 @@ namespace WelteVia
                             try
                             {
                                 string currentFileContent = File.ReadAllText(constituentFile.Item1);
-                                var (found, offset, lineCount) = FindMatchingLines(snippetLines, currentFileContent);
+                                var (found, startLine, endLine) = FindMatchingLines(snippetLines, currentFileContent);
                                 if (found)
                                 {
                                     string sourceName = Path.GetFileName(constituentFile.Item1);
-                                    return (true, offset, lineCount, sourceName);
+                                    return (true, startLine, endLine, sourceName);
                                 }
                             }
                             catch (Exception ex)
@@ -357,10 +357,10 @@ namespace WelteVia
                 }
 
                 // Regular file attachment
-                var (fileFound, fileOffset, fileLineCount) = FindMatchingLines(snippetLines, fileInfo.content);
+                var (fileFound, fileStartLine, fileEndLine) = FindMatchingLines(snippetLines, fileInfo.content);
                 if (fileFound)
                 {
-                    return (true, fileOffset, fileLineCount, fileInfo.name); // fileInfo.name is the filename
+                    return (true, fileStartLine, fileEndLine, fileInfo.name); // fileInfo.name is the filename
                 }
             }
 
@@ -376,10 +376,10 @@ namespace WelteVia
                         var parsedFilesInHist = ParseFullContentForFiles(histMsg.fullContent);
                         foreach (var parsedFile in parsedFilesInHist)
                         {
-                            var (found, offset, lineCount) = FindMatchingLines(snippetLines, parsedFile.content);
+                            var (found, startLine, endLine) = FindMatchingLines(snippetLines, parsedFile.content);
                             if (found)
                             {
-                                return (true, offset, lineCount, parsedFile.filename);
+                                return (true, startLine, endLine, parsedFile.filename);
                             }
                         }
                     }
@@ -484,7 +484,7 @@ namespace WelteVia
         /// Matching is done on cleaned (trimmed, comment-removed) lines.
         /// </summary>
         /// <returns>Tuple: (found, 1-based start line, 1-based end line)</returns>
-        private static (bool found, int startIndex, int lineCount) FindMatchingLines(string[] snippetLines, string fileContent)
+        private static (bool found, int startLine, int endLine) FindMatchingLines(string[] snippetLines, string fileContent)
         {
             if (snippetLines == null || snippetLines.Length == 0 || string.IsNullOrEmpty(fileContent))
             {
@@ -519,7 +519,7 @@ namespace WelteVia
                     int fileContentOffsetForNextLineSegment = firstFileLineActualStart + 1;
                     int lastMatchedFileLineActualEnd = firstFileLineActualStart;
 
-                    for (int snippetSumIdx = 1; snippetSumIdx < cleanedSnippetLines.Length; snippetSumIdx++)
+                    for (int snippetLineIdx = 1; snippetLineIdx < cleanedSnippetLines.Length; snippetLineIdx++)
                     {
                         // Find the next non-empty line in file content after the previously matched segment
                         int currentFileLineTarget = fileContentOffsetForNextLineSegment;
@@ -533,7 +533,7 @@ namespace WelteVia
                             allSubsequentLinesMatch = false; // Ran out of file content
                             break;
                         }
-                        if (cleanedFileContentLines[currentFileLineTarget] != cleanedSnippetLines[snippetSumIdx])
+                        if (cleanedFileContentLines[currentFileLineTarget] != cleanedSnippetLines[snippetLineIdx])
                         {
                             allSubsequentLinesMatch = false; // Mismatch
                             break;
