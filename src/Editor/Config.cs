@@ -12,7 +12,7 @@ namespace WelteVia
 {
     public class Config : EditorWindow
     {
-        const string PrefKey = "WelteVia_SystemPrompt";
+        const string SystemPromptPrefKey = "WelteVia_SystemPrompt";
         const string UserApiKeyPrefKey = "WelteVia_API_KEY";
         const string SubscriptionPrefKey = "WelteVia_SubscriptionEnabled";
         public string prompt;
@@ -107,8 +107,8 @@ namespace WelteVia
         void OnEnable()
         {
             Debug.Log("Config: OnEnable");
-            prompt = EditorPrefs.GetString(PrefKey, "You are an expert assistant in game development with Unity and C#.");
-            EditorPrefs.SetString(PrefKey, prompt);
+            prompt = EditorPrefs.GetString(SystemPromptPrefKey, "You are an expert assistant in game development with Unity and C#.");
+            EditorPrefs.SetString(SystemPromptPrefKey, prompt);
 
             _userApiKey = EditorPrefs.GetString(UserApiKeyPrefKey, "");
             _subscriptionEnabled = EditorPrefs.GetBool(SubscriptionPrefKey, false);
@@ -467,7 +467,7 @@ namespace WelteVia
                 if (newPrompt != prompt)
                 {
                     prompt = newPrompt;
-                    EditorPrefs.SetString(PrefKey, prompt);
+                    EditorPrefs.SetString(SystemPromptPrefKey, prompt);
                 }
             } else {
                 GUI.color = new Color(originalColorPrompt.r, originalColorPrompt.g, originalColorPrompt.b, 0.5f);
@@ -1085,7 +1085,7 @@ namespace WelteVia
         /// </summary>
         public static string GetSystemPrompt()
         {
-            return EditorPrefs.GetString(PrefKey, "");
+            return EditorPrefs.GetString(SystemPromptPrefKey, "");
         }
 
         public static string GetUserApiKey() { return EditorPrefs.GetString(UserApiKeyPrefKey, ""); }
