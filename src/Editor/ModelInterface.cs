@@ -334,10 +334,8 @@ namespace WelteVia {
                     }
                     // --- End ScriptFile logic ---
 
-                    var type_ = comp.GetType();
-
                     // Properties
-                    var props = type_.GetProperties(BindingFlags.Instance | BindingFlags.Public);
+                    var props = type.GetProperties(BindingFlags.Instance | BindingFlags.Public);
                     foreach (var prop in props)
                     {
                         if (prop.GetIndexParameters().Length > 0) continue; // Skip indexed properties
@@ -359,7 +357,7 @@ namespace WelteVia {
                         catch { }
                     }
                     // Fields
-                    var fields = type_.GetFields(BindingFlags.Instance | BindingFlags.Public);
+                    var fields = type.GetFields(BindingFlags.Instance | BindingFlags.Public);
                     foreach (var field in fields)
                     {
                         if (propRegex != null && !propRegex.IsMatch(field.Name)) continue;
@@ -497,9 +495,9 @@ namespace WelteVia {
             {
                 try
                 {
-                    string filePath = ExtractBracketValue(parameters, "PATH");
-                    string startLineStr = ExtractBracketValue(parameters, "START_LINE");
-                    string endLineStr   = ExtractBracketValue(parameters, "END_LINE");
+                    string filePath = GetParameterValue(parameters, "PATH");
+                    string startLineStr = GetParameterValue(parameters, "START_LINE");
+                    string endLineStr   = GetParameterValue(parameters, "END_LINE");
 
                     // Validate path
                     string fullPath = filePath;
@@ -643,7 +641,7 @@ namespace WelteVia {
         // ----------------------------
         // Utility Methods
         // ----------------------------
-        private static string ExtractBracketValue(Dictionary<string, object> parameters, string tag)
+        private static string GetParameterValue(Dictionary<string, object> parameters, string tag)
         {
             if (parameters == null || !parameters.ContainsKey(tag))
                 return null;
