@@ -13,7 +13,7 @@ namespace WelteVia
 {
     public static class WelteViaApi
     {
-        private static readonly string ProxyChatStreamUrlFormat = $"{Config.WelteViaProxyBaseUrl}/chat/stream/1.0.1";
+        private static readonly string ProxyChatStreamUrl = $"{Config.WelteViaProxyBaseUrl}/chat/stream/{WelteViaWindow.Version}";
 
         private static readonly string ProxyModelListUrl = $"{Config.WelteViaProxyBaseUrl}/models";
 
@@ -122,12 +122,10 @@ namespace WelteVia
                 return fetchedModels; // Return empty list
             }
 
-            string requestUrl = ProxyModelListUrl;
-
             await RequestSemaphore.WaitAsync();
             try
             {
-                using (var requestMessage = new HttpRequestMessage(HttpMethod.Get, requestUrl))
+                using (var requestMessage = new HttpRequestMessage(HttpMethod.Get, ProxyModelListUrl))
                 {
                     requestMessage.Headers.Add("x-api-key", userApiKey); // Add user's key
 
@@ -269,8 +267,7 @@ namespace WelteVia
 
                 string jsonPayload = JsonUtility.ToJson(requestPayload);
 
-                string requestUrl = ProxyChatStreamUrlFormat;
-                using (var requestMessage = new HttpRequestMessage(HttpMethod.Post, requestUrl))
+                using (var requestMessage = new HttpRequestMessage(HttpMethod.Post, ProxyChatStreamUrl))
                 {
                     requestMessage.Content = new StringContent(jsonPayload, Encoding.UTF8, "application/json");
                     requestMessage.Headers.Add("x-api-key", userApiKey); // Add user's key for proxy auth
