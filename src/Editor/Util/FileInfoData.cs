@@ -14,7 +14,7 @@ namespace WelteVia
         public string content;
         public long size;
         
-        // For directories processed via --directory flag (folder-as-file)
+        // For dropped directories, attached as one item (folder-as-file)
         public bool IsDirectory;
         public int FileCount;
         public List<(string relativePath, long size)> ConstituentFiles;
