@@ -789,8 +789,8 @@ namespace WelteVia
                 EditorGUILayout.BeginVertical(EditorStyles.helpBox);
                 int fileCountAttached = 0;
                 int folderCountAttached = 0;
-                foreach(var f_info in _attachedFiles) {
-                    if (f_info.IsDirectory) { folderCountAttached++; fileCountAttached += f_info.FileCount; }
+                foreach(var attachedFile in _attachedFiles) {
+                    if (attachedFile.IsDirectory) { folderCountAttached++; fileCountAttached += attachedFile.FileCount; }
                     else { fileCountAttached++; }
                 }
                 
@@ -838,10 +838,10 @@ namespace WelteVia
                 EditorGUILayout.BeginHorizontal();
                 for (int i = 0; i < _attachedFiles.Count; i++)
                 {
-                    var f_info = _attachedFiles[i];
-                    var pillContent = new GUIContent(f_info.IsDirectory ? 
-                        $"📁 {f_info.name} ({f_info.FileCount} files, {f_info.size/1024f:F1}KB) [x]" : 
-                        $"📄 {f_info.name} ({f_info.size/1024f:F1}KB) [x]");
+                    var attachedFile = _attachedFiles[i];
+                    var pillContent = new GUIContent(attachedFile.IsDirectory ? 
+                        $"📁 {attachedFile.name} ({attachedFile.FileCount} files, {attachedFile.size/1024f:F1}KB) [x]" : 
+                        $"📄 {attachedFile.name} ({attachedFile.size/1024f:F1}KB) [x]");
                     var pillSize = EditorStyles.miniButton.CalcSize(pillContent);
                     pillSize.x = Mathf.Min(pillSize.x, availableWidth); // Prevent pill from being wider than the available width
 
@@ -854,7 +854,7 @@ namespace WelteVia
 
                     if (GUILayout.Button(pillContent, EditorStyles.miniButton, GUILayout.Width(pillSize.x)))
                     {
-                        filesToRemoveThisFrame.Add(f_info);
+                        filesToRemoveThisFrame.Add(attachedFile);
                     }
                     currentRowWidth += pillSize.x + EditorStyles.miniButton.margin.horizontal;
                 }
