@@ -496,7 +496,7 @@ namespace WelteVia
             totalIndexingSteps = CountDirectories(projectRoot);
             currentIndexingStep = 0;
 
-            // ✅ Initialize a fresh index
+            // Initialize a fresh index
             fileIndex = new ProjectFileIndex();
 
             Debug.Log($"Starting to index project files. Found {totalIndexingSteps} directories.");
