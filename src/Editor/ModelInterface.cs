@@ -224,9 +224,9 @@ namespace WelteVia {
             var compPropsFilters = parameter.COMPONENTS_PROPERTIES_FILTERS;
 
             Regex nameRegex = null, compNameRegex = null, propRegex = null;
-            try { if (!string.IsNullOrEmpty(searchRegex)) nameRegex = new Regex(searchRegex, RegexOptions.IgnoreCase); } catch {}
-            try { if (!string.IsNullOrEmpty(compNamesRegex)) compNameRegex = new Regex(compNamesRegex, RegexOptions.IgnoreCase); } catch {}
-            try { if (!string.IsNullOrEmpty(compPropsRegex)) propRegex = new Regex(compPropsRegex, RegexOptions.IgnoreCase); } catch {}
+            try { if (!string.IsNullOrEmpty(searchRegex)) nameRegex = new Regex(searchRegex, RegexOptions.IgnoreCase); } catch { result.Success = false; result.Error = $"Invalid SEARCH_NAME_REGEX: {searchRegex}"; return result; }
+            try { if (!string.IsNullOrEmpty(compNamesRegex)) compNameRegex = new Regex(compNamesRegex, RegexOptions.IgnoreCase); } catch { result.Success = false; result.Error = $"Invalid COMPONENTS_NAMES_REGEX: {compNamesRegex}"; return result; }
+            try { if (!string.IsNullOrEmpty(compPropsRegex)) propRegex = new Regex(compPropsRegex, RegexOptions.IgnoreCase); } catch { result.Success = false; result.Error = $"Invalid COMPONENTS_PROPERTIES_REGEX: {compPropsRegex}"; return result; }
 
             var sb = new System.Text.StringBuilder();
 

@@ -139,6 +139,11 @@ namespace WelteVia.Tests
             var byOtherValue = Command("""{"command": "weltevia_read_objects", "parameters": {"COMPONENTS_PROPERTIES_FILTERS": [{"Shooter": {"ammo": 4}}]}}""");
             Assert.StartsWith("Matched 1 GameObjects.\nGameObject: Gun ", byProperty.Output);
             Assert.StartsWith("Matched 0 GameObjects.", byOtherValue.Output);
+
+            // An invalid pattern is an error, not a filter that matches everything
+            var badPattern = Command("""{"command": "weltevia_read_objects", "parameters": {"SEARCH_NAME_REGEX": "[gun"}}""");
+            Assert.False(badPattern.Success);
+            Assert.Equal("Invalid SEARCH_NAME_REGEX: [gun", badPattern.Error);
         }
     }
 }
