@@ -13,6 +13,7 @@ namespace WelteVia.Tests
                 "public class Mover : MonoBehaviour\n" +
                 "{\n" +
                 "    string label = \"new class for this\";\n" +
+                "    string url = \"http://x\"; // a link\n" +
                 "    // return a new Vector3 here\n" +
                 "}";
 
@@ -22,9 +23,20 @@ namespace WelteVia.Tests
                 $"<color={Keyword}>public</color> <color={Keyword}>class</color> Mover : <color={Type}>MonoBehaviour</color>\n" +
                 "{\n" +
                 $"    <color={Type}>string</color> label = <color={Str}>\"new class for this\"</color>;\n" +
+                $"    <color={Type}>string</color> url = <color={Str}>\"http://x\"</color>; <color={Comment}>// a link</color>\n" +
                 $"    <color={Comment}>// return a new Vector3 here</color>\n" +
                 "}",
                 highlighted);
+        }
+
+        [Fact]
+        public void LineNumberStyleFollowsAFontSizeChange()
+        {
+            foreach (int size in new[] { 12, 14 })
+            {
+                Assert.Equal(size, CSharpSyntaxHighlighter.GetCodeStyle(null, size).fontSize);
+                Assert.Equal(size, CSharpSyntaxHighlighter.GetLineNumberStyle(null, size).fontSize);
+            }
         }
     }
 }

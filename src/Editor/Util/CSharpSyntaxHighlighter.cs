@@ -73,9 +73,9 @@ namespace WelteVia
         {
             string formattedCode = code;
 
-            // Handle comments first (to prevent highlighting keywords in comments)
-            formattedCode = Regex.Replace(formattedCode, @"//.*$", m => 
-                $"<color={CommentColor}>{m.Value}</color>", RegexOptions.Multiline);
+            // Handle comments first (to prevent highlighting keywords in comments); a "//" inside a string is no comment
+            formattedCode = Regex.Replace(formattedCode, @"""[^""]*""|//.*$", m => 
+                m.Value.StartsWith("//") ? $"<color={CommentColor}>{m.Value}</color>" : m.Value, RegexOptions.Multiline);
 
             // Handle strings (to prevent highlighting keywords in strings)
             formattedCode = Regex.Replace(formattedCode, @"""[^""]*""", m => 
@@ -155,7 +155,7 @@ namespace WelteVia
         {
             int effectiveFontSize = (fontSize <= 0) ? EditorStyles.textArea.fontSize : fontSize;
 
-            if (_cachedLineNumberStyle != null && _cachedFontAsset == fontAsset && _cachedFontSize == effectiveFontSize)
+            if (_cachedLineNumberStyle != null && _cachedLineNumberStyle.font == fontAsset && _cachedLineNumberStyle.fontSize == effectiveFontSize)
                 return _cachedLineNumberStyle;
 
             _cachedLineNumberStyle = new GUIStyle();
