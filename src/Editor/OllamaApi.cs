@@ -784,12 +784,12 @@ namespace WelteVia
             public string model;
             public string created_at;
             public bool done;
-            public long? total_duration;
-            public long? load_duration;
-            public int? prompt_eval_count;
-            public long? prompt_eval_duration;
-            public int? eval_count;
-            public long? eval_duration;
+            public long total_duration;
+            public long load_duration;
+            public int prompt_eval_count;
+            public long prompt_eval_duration;
+            public int eval_count;
+            public long eval_duration;
             public List<int> context;
         }
     }

@@ -139,7 +139,7 @@ namespace WelteVia
             }
 
             // Build the compact format
-            string uniqueWordsJson = "[" + string.Join(",", uniqueWords.ConvertAll(w => "\"" + w + "\"")) + "]";
+            string uniqueWordsJson = "[" + string.Join(",", uniqueWords.ConvertAll(w => "\"" + JsonEscape(w) + "\"")) + "]";
 
             List<string> pathArrayJson = new List<string>();
             foreach (var path in objectPaths)
@@ -336,7 +336,7 @@ This means there are GameObjects 'Main/Camera' and 'Main/Camera/Left'.
 
             // Calculate the amount of characters and tokens for each part
             // 1. UniqueWords
-            string uniqueWordsJson = "[" + string.Join(",", uniqueWords.ConvertAll(w => "\"" + w + "\"")) + "]";
+            string uniqueWordsJson = "[" + string.Join(",", uniqueWords.ConvertAll(w => "\"" + JsonEscape(w) + "\"")) + "]";
             int uniqueWordsCharCount = uniqueWordsJson.Length;
             int estimatedUniqueWordsTokens = Mathf.CeilToInt(uniqueWordsCharCount / 1.9f);
 

@@ -1440,7 +1440,8 @@ namespace WelteVia
             {
                 if (selectedModelIndex >= 0 && selectedModelIndex < models.Count)
                 {
-                    var currentModel = models[selectedModelIndex];
+                    int currentModelIndex = selectedModelIndex;
+                    var currentModel = models[currentModelIndex];
                     if (currentModel.Source == ApiSource.Ollama)
                     {
                         Debug.Log($"Re-fetching context tokens for Ollama model: {currentModel.Name}");
@@ -1450,7 +1451,7 @@ namespace WelteVia
                             currentModel.ContextTokens = newContextTokens;
                             currentModel.DisplayName = $"{currentModel.Name} (Ollama, {WelteViaWindowUIHelper.FormatSize(currentModel.SizeBytes)}, {newContextTokens} tokens)";
                             // update the display name in the list
-                            modelDisplayNames[selectedModelIndex] = currentModel.DisplayName;
+                            modelDisplayNames[currentModelIndex] = currentModel.DisplayName;
                         }
                     }
                     EditorApplication.delayCall += UpdateModelDetailsAndContext;
@@ -1534,7 +1535,7 @@ namespace WelteVia
             }
         }
 
-        private DirectoryProcessingResult AggregateDirectoryContentRecursive(string directoryPath, string baseDirectoryNameForPrompt, int currentFileNumber)
+        private DirectoryProcessingResult AggregateDirectoryContentRecursive(string directoryPath, string baseDirectoryNameForPrompt, int currentFileNumber, long sizeFromParentLevels = 0)
         {
             // The DirectoryProcessingResult constructor sets FileCount = 0, an empty AggregatedContent, etc.
             DirectoryProcessingResult result = new DirectoryProcessingResult(true, currentFileNumber);
@@ -1579,9 +1580,9 @@ namespace WelteVia
                             Debug.Log($"[AggregateDirectoryContentRecursive] Skipped oversized file: {fi.Name}");
                             continue;
                         }
-                        if (_currentTotalAttachedFileSize + result.TotalSize + fi.Length > MaxTotalAttachedFileSize && result.FileCount > 0) {
+                        if (_currentTotalAttachedFileSize + sizeFromParentLevels + result.TotalSize + fi.Length > MaxTotalAttachedFileSize && (result.FileCount > 0 || sizeFromParentLevels > 0)) {
                             Debug.LogWarning($"[AggregateDirectoryContentRecursive] Max total file size reached. Skipping {fi.Name}.");
-                            return result;
+                            continue;
                         }
                         if (!(new[] { ".txt", ".cs", ".js", ".ts", ".py", ".md", ".json", ".xml", ".html", ".css", ".shader", ".unity" }.Contains(fi.Extension.ToLowerInvariant()))) {
                             Debug.Log($"[AggregateDirectoryContentRecursive] Skipped unsupported extension: {fi.Name}");
@@ -1617,9 +1618,9 @@ namespace WelteVia
             {
                 foreach (string subDir in System.IO.Directory.GetDirectories(directoryPath))
                 {
-                    if (_currentTotalAttachedFileSize + result.TotalSize >= MaxTotalAttachedFileSize && result.FileCount > 0) break; // Check before recursive call
+                    if (_currentTotalAttachedFileSize + sizeFromParentLevels + result.TotalSize >= MaxTotalAttachedFileSize && (result.FileCount > 0 || sizeFromParentLevels > 0)) break; // Check before recursive call
 
-                    DirectoryProcessingResult subDirResult = AggregateDirectoryContentRecursive(subDir, baseDirectoryNameForPrompt, result.NextFileNumber);
+                    DirectoryProcessingResult subDirResult = AggregateDirectoryContentRecursive(subDir, baseDirectoryNameForPrompt, result.NextFileNumber, sizeFromParentLevels + result.TotalSize);
                     result.AggregatedContent.Append(subDirResult.AggregatedContent);
                     result.TotalSize += subDirResult.TotalSize;
                     result.FileCount += subDirResult.FileCount;

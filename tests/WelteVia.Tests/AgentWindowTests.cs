@@ -46,6 +46,17 @@ namespace WelteVia.Tests
             screen = EditorLoop.Screen();
             Assert.DoesNotContain("Player.cs", screen);
             Assert.Contains("📁 Enemies", screen);
+
+            // A folder past the 25MB total: what doesn't fit is skipped, also in its subfolder, and the rest is attached.
+            string big = Path.Combine(project, "Big");
+            foreach (var (name, megabytes) in new[] { ("a.txt", 9), ("b.txt", 9), ("c.txt", 8), (Path.Combine("Sub", "e.txt"), 7) })
+                Write(Path.Combine(big, name), new string('x', megabytes * 1024 * 1024));
+            Write(Path.Combine(big, "d.txt"), "small");
+            Write(Path.Combine(big, "Sub", "f.txt"), "small too");
+            Assert.True(EditorLoop.Drop(big));
+            EditorLoop.Frame();
+            Assert.Contains("Button \"📁 Big (4 files", EditorLoop.Screen());
+            Directory.Delete(big, true);
         }
 
         [Fact]
@@ -112,6 +123,7 @@ namespace WelteVia.Tests
             using var ollama = StartOllama("llama3:8b");
             OpenAgent();
             EditorLoop.CreateGameObject("Player/Weapon");
+            EditorLoop.CreateGameObject("Sign \"Hi\\\"");
             Assert.True(EditorLoop.Toggle("Scene"));
             Assert.True(EditorPrefs.GetBool("WelteVia_IncludeSceneInfo", false));
 
@@ -120,8 +132,8 @@ namespace WelteVia.Tests
             Assert.True(EditorLoop.Click("Send"));
             Assert.True(EditorLoop.RunUntil(() => ollama.ChatRequests.Count > 0, 10));
             string systemPrompt = ollama.ChatRequests[0].Messages[0].Content;
-            Assert.Contains("\"words\": [\"Player\",\"Weapon\"]", systemPrompt);
-            Assert.Contains("\"paths\": [[0],[0,1]]", systemPrompt);
+            Assert.Contains(@"""words"": [""Player"",""Weapon"",""Sign"",""\""Hi\\\""""]", systemPrompt); // quotes and backslashes escaped
+            Assert.Contains("\"paths\": [[0],[0,1],[2,3]]", systemPrompt);
         }
     }
 }

@@ -68,6 +68,15 @@ namespace WelteVia.Tests
             Assert.True(EditorLoop.Type("ChatInput", new string('x', 5000)));
             Assert.True(Shows("Label \"~0.003M/0.002M tokens\""), Screen());
             Assert.True(Shows("Button \"Send\" [disabled]"), Screen());
+
+            // Another model chosen while the context of the one before is still on its way: each label gets its own.
+            server.Dispose();
+            using var larger = new OllamaStandInServer(new[] { "llama3:8b", "mistral:7b" }, 4096);
+            larger.Start();
+            Assert.True(EditorLoop.Choose(Llama));
+            Assert.True(EditorLoop.Choose(Mistral));
+            Assert.True(WaitFor("Popup = \"" + Mistral.Replace("2048", "4096") + "\""), Screen());
+            Assert.True(EditorLoop.Choose(Llama.Replace("2048", "4096")), Screen());
         }
 
         [Fact]
@@ -77,7 +86,13 @@ namespace WelteVia.Tests
             OpenWithModels();
 
             // Send button: the stand-in's answer (the prompt repeated) lands in the history and its file.
-            var first = Send(server, "hello there stand-in");
+            var log = new StringWriter();
+            var stderr = Console.Error;
+            Console.SetError(log);
+            ChatRequestRecord first;
+            try { first = Send(server, "hello there stand-in"); }
+            finally { Console.SetError(stderr); }
+            Assert.Contains("Stream finished (done=true). Eval count: 3, Eval duration: ", log.ToString());
             Assert.Equal("llama3:8b", first.Model);
             Assert.Equal(2, Count("SelectableLabel \"hello there stand-in\""));
             string id = EditorPrefs.GetString("WelteVia_CurrentConversationId");

@@ -49,6 +49,19 @@ namespace WelteVia.Tests
                 Assert.Contains($"--- BEGIN FILE NUMBER {i + 1}: {expected[i].filename} ---", text);
             Assert.Equal(3, result.FileCount);
             Assert.Equal(4, result.NextFileNumber);
+
+            // Near the total size limit a file that doesn't fit is skipped (not all after it), and a subfolder
+            // counts the files its parent already holds.
+            string full = Path.Combine(NewProject(), "Full");
+            string a = Write(Path.Combine(full, "a.cs"), new string('a', 50));
+            Write(Path.Combine(full, "b.txt"), new string('b', 40));
+            string c = Write(Path.Combine(full, "c.txt"), new string('c', 5));
+            Write(Path.Combine(full, "Sub", "d.txt"), new string('d', 30));
+            string e = Write(Path.Combine(full, "Sub", "e.txt"), new string('e', 4));
+            total = 25 * 1024 * 1024 - 60;
+            result = FileManager.AggregateDirectoryContentRecursive(full, "Full", 1, ref total);
+            Assert.Equal(new[] { a, c, e }, result.ConstituentFiles.Select(f => f.Item1));
+            Assert.Equal(59, result.TotalSize);
         }
 
         [Fact]

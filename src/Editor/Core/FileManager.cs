@@ -190,7 +190,8 @@ namespace WelteVia
             string directoryPath,
             string baseDirectoryNameForPrompt,
             int currentFileNumber,
-            ref long currentTotalAttachedFileSizeRefForLimitCheck
+            ref long currentTotalAttachedFileSizeRefForLimitCheck,
+            long sizeFromParentLevels = 0
         )
         {
             DirectoryProcessingResult currentLevelResult = new DirectoryProcessingResult(true, currentFileNumber);
@@ -234,10 +235,10 @@ namespace WelteVia
                         if (fileInfoCurrentLevel.Length == 0) { Debug.Log($"[AggregateDirectoryContentRecursive] Skipped empty file: {fileInfoCurrentLevel.Name}"); continue; }
                         if (fileInfoCurrentLevel.Length > MaxFileSize) { Debug.Log($"[AggregateDirectoryContentRecursive] Skipped oversized file: {fileInfoCurrentLevel.Name}"); continue; }
 
-                        if (currentTotalAttachedFileSizeRefForLimitCheck + currentLevelResult.TotalSize + fileInfoCurrentLevel.Length > MaxTotalAttachedFileSize && currentLevelResult.FileCount > 0)
+                        if (currentTotalAttachedFileSizeRefForLimitCheck + sizeFromParentLevels + currentLevelResult.TotalSize + fileInfoCurrentLevel.Length > MaxTotalAttachedFileSize && (currentLevelResult.FileCount > 0 || sizeFromParentLevels > 0))
                         {
                             Debug.LogWarning($"[AggregateDirectoryContentRecursive] Max total file size reached. Skipping {fileInfoCurrentLevel.Name}.");
-                            return currentLevelResult;
+                            continue;
                         }
 
                         if (!new string[] { ".txt", ".cs", ".js", ".ts", ".py", ".md", ".json", ".xml", ".html", ".css", ".shader", ".unity" }.Contains(fileInfoCurrentLevel.Extension.ToLowerInvariant()))
@@ -281,7 +282,7 @@ namespace WelteVia
                 string[] subDirectories = Directory.GetDirectories(directoryPath);
                 foreach (string subDirectory in subDirectories)
                 {
-                    if (currentTotalAttachedFileSizeRefForLimitCheck + currentLevelResult.TotalSize >= MaxTotalAttachedFileSize && currentLevelResult.FileCount > 0)
+                    if (currentTotalAttachedFileSizeRefForLimitCheck + sizeFromParentLevels + currentLevelResult.TotalSize >= MaxTotalAttachedFileSize && (currentLevelResult.FileCount > 0 || sizeFromParentLevels > 0))
                     {
                         break;
                     }
@@ -292,7 +293,8 @@ namespace WelteVia
                         subDirectory,
                         baseDirectoryNameForPrompt,
                         currentLevelResult.NextFileNumber,
-                        ref currentTotalAttachedFileSizeRefForLimitCheck
+                        ref currentTotalAttachedFileSizeRefForLimitCheck,
+                        sizeFromParentLevels + currentLevelResult.TotalSize
                     );
 
                     currentLevelResult.AggregatedContent.Append(subDirResult.AggregatedContent);
